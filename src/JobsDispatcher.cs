@@ -435,6 +435,7 @@ namespace PDFSignCSCL
                     outputpath = Path.GetDirectoryName(outputpath);
                 }
 
+                string[] filters = this.filters;
                 if (isWildcard)
                 {
                     filters = new string[] { Path.GetFileName(inputpath) };
@@ -456,8 +457,11 @@ namespace PDFSignCSCL
             {
                 files = Directory.GetFiles((isWildcard ? Path.GetDirectoryName(inFolder) : inFolder), filter, subfolders ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
             }
-            catch
-            { }
+            catch (Exception ex)
+            {
+                AddRecordToLog(1, "ERROR", "", inFolder, profile, ex.Message, "", "");
+                ExitStatusCode = -1;
+            }
             if (files != null)
             {
                 foreach (string file in files)
@@ -470,7 +474,7 @@ namespace PDFSignCSCL
                     }
                     else if (subfolders)//Если процесс прошёл по подпапкам, то этот код воссоздаст дерево каталогов
                     {
-                        OutputFolder = Path.GetDirectoryName(file.Replace(inFolder, outFolder));
+                        OutputFolder = Path.GetDirectoryName(file.Replace(isWildcard ? Path.GetDirectoryName(inFolder) : inFolder, outFolder));
                     }
                     
                     string newFileOutName = Path.GetFileName(file);
@@ -518,7 +522,8 @@ namespace PDFSignCSCL
             {
                 if (ShouldStop)
                 {
-                    ExitStatusCode = -1;
+                    if (jobs.Count > 0)// остановка при оставшихся задачах - потеря соединения
+                        ExitStatusCode = -1;
                     return;
                 }
                 

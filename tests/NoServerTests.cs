@@ -29,6 +29,9 @@ namespace PDFSignCSCL.Tests
             Assert.Contains(Resources.FileNotExist, run.Output);
             Assert.NotEqual(0, run.ExitCode);
 
+            run.Run("/src:nofolder", "/profile:Default");
+            Assert.Contains("nofolder", run.Output);
+
             run.Run("/profile:Default");
             Assert.Contains("/src:", run.Output);
             Assert.NotEqual(0, run.ExitCode);

@@ -31,7 +31,7 @@ namespace PDFSignCSCL.Tests
         {
             run.Pdf("in/a.pdf");
             run.Pdf("in/b.pdf");
-            run.Run("/src:in", "/dst:out", "/profile:Default", "/threads:2", "/timeout:30");
+            run.Run("/src:in", "/dst:out", "/profile:Default", "/threads:16", "/timeout:30");
             Assert.Equal(0, run.ExitCode);
             AssertSigned("out/a.pdf");
             AssertSigned("out/b.pdf");
@@ -69,6 +69,9 @@ namespace PDFSignCSCL.Tests
             run.Run("/src:in", "/dst:out", "/subfolders", "/profile:Default");
             AssertSigned("out/a.pdf");
             AssertSigned("out/sub/b.pdf");
+
+            run.Run("/src:in/*.pdf", "/dst:out2", "/subfolders", "/profile:Default");
+            AssertSigned("out2/sub/b.pdf");
         }
 
         [Fact]
@@ -86,10 +89,13 @@ namespace PDFSignCSCL.Tests
         {
             run.Pdf("in/a.pdf");
             run.Pdf("in/b.pdf");
-            File.WriteAllText(PathOf("list.txt"), "in/a.pdf\nin/b.pdf;out/c.pdf\n");
+            run.Pdf("m/x.pdf");
+            run.Pdf("d/y.pdf");
+            File.WriteAllText(PathOf("list.txt"), "in/a.pdf\nin/b.pdf;out/c.pdf\nm/x*.pdf;out/m\nd;out/d\n");
             run.Run("/src:list.txt", "/profile:Default");
             AssertSigned("in/a_1.pdf");
             AssertSigned("out/c.pdf");
+            AssertSigned("out/d/y.pdf"); // маска из предыдущей строки не переходит на папку
         }
 
         [Fact]
