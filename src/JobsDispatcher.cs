@@ -15,7 +15,7 @@ namespace PDFSignCSCL
     /// </summary>
     public class JobsDispatcher
     {
-        public static RestHelper restHelper2;
+        public static RestHelper restHelper;
         public bool ShouldStop = false;
         public int ExitStatusCode = 0;
 
@@ -170,7 +170,7 @@ namespace PDFSignCSCL
         /// </summary>
         public void Start(ref RestHelper restHelper)
         {
-            restHelper2 = restHelper;
+            JobsDispatcher.restHelper = restHelper;
             using (RegistryKey applicationKey = Registry.CurrentUser.CreateSubKey(PDFSignCSCL.Properties.Resources.RegistryKey + PDFSignCSCL.Properties.Resources.AppName))
             {
                 ProcessId.Id = Convert.ToInt32(applicationKey.GetValue("LastJobID", 1));
@@ -181,7 +181,7 @@ namespace PDFSignCSCL
             checkingConnection.CurrentUICulture = Thread.CurrentThread.CurrentUICulture;
             checkingConnection.Start();
 
-            ColectFiles();
+            RunConvertingThreads();
         }
 
         private void TestingConnection()
@@ -207,7 +207,7 @@ namespace PDFSignCSCL
         {
             try
             {
-                string status = restHelper2.GetServerVersion();
+                string status = restHelper.GetServerVersion();
                 if (String.IsNullOrWhiteSpace(status))
                 {                    
                     return false;
@@ -226,7 +226,7 @@ namespace PDFSignCSCL
         /// Основной метод, запускает потоки обработки задач и ожидает их завершения
         /// </summary>
 
-        private void ColectFiles()
+        private void RunConvertingThreads()
         {             
            //Запуск потоков конвертации
             Thread[] ConvertingThreads = new Thread[numThreads];
