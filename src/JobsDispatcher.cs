@@ -261,16 +261,14 @@ namespace PDFSignCSCL
             }
         }
 
-        public void CreateJobs(string sourceFilePath, string destinationFilePath, string errFolder, string PDFSignProfile, bool processSubfolders, bool delInFile, bool skipLockedFile)
+        public void CreateJobs(string sourceFilePath, string destinationFilePath, string errFolder, string profile, bool subfolders, bool delInFile, bool skipLockedFile)
         {
             string inputpath = sourceFilePath;
 
             string outputpath = destinationFilePath;
 
-            bool subfolders = processSubfolders;
             int MaxAttempts = 5;
             int WaitingTime = 10;
-            string profile = PDFSignProfile;
 
             List<Job> tempListFiles = new List<Job>();
 
@@ -413,11 +411,11 @@ namespace PDFSignCSCL
                 if (!File.Exists(Path.Combine(Path.GetDirectoryName(inputpath), Path.GetFileName(inputpath) + ".lock")))
                 {
 
-                    Job c = new Job(inputpath, outputpath, errFolder, profile, MaxAttempts, WaitingTime, ProcessingTimeout, delInFile, skipLockedFile, newFileName);
+                    Job job = new Job(inputpath, outputpath, errFolder, profile, MaxAttempts, WaitingTime, ProcessingTimeout, delInFile, skipLockedFile, newFileName);
 
                     try
                     {
-                        TempListFiles.Add(c);
+                        TempListFiles.Add(job);
                     }
                     catch
                     {}
@@ -449,7 +447,7 @@ namespace PDFSignCSCL
             }
         }
 
-        private void AddFilesToList(ref List<Job> List, string inFolder, string outFolder, string filter, string errFolder, bool subfolders, int maxAttempts, int waitingTime, string profile, bool delInFile, bool skipLockedFile, bool isWildcard, string newFileName)
+        private void AddFilesToList(ref List<Job> TempListFiles, string inFolder, string outFolder, string filter, string errFolder, bool subfolders, int maxAttempts, int waitingTime, string profile, bool delInFile, bool skipLockedFile, bool isWildcard, string newFileName)
         {
             string[] files = null;
             
@@ -485,7 +483,7 @@ namespace PDFSignCSCL
 
                         try
                         {
-                            List.Add(job);
+                            TempListFiles.Add(job);
                         }
                         catch
                         { }
@@ -507,10 +505,9 @@ namespace PDFSignCSCL
 
         private bool FindJob(Job.jobStatus TopStatus)
         {
-            int tempStatus = (int)TopStatus;
             foreach (KeyValuePair<string, Job> entry in jobs)
             {
-                if ((int)entry.Value.Status < tempStatus)
+                if (entry.Value.Status < TopStatus)
                     return true;
             }
             return false;
@@ -548,7 +545,7 @@ namespace PDFSignCSCL
                 if (currentJob.Status == Job.jobStatus.stopped || currentJob.Status == Job.jobStatus.finished)
                 {
                     ExitStatusCode = ((currentJob.ExitStatusCode == -1) ? -1 : ((ExitStatusCode == 0) ? currentJob.ExitStatusCode : ExitStatusCode));
-                    AddError(currentJob, (currentJob.Status == Job.jobStatus.stopped)?true:false);
+                    AddError(currentJob, currentJob.Status == Job.jobStatus.stopped);
                     RemoveJob(currentJob);
                     
                 }
