@@ -400,7 +400,7 @@ namespace PDFSignCSCL
 
                 UploadJobData data = new UploadJobData { Ext = ext, SettingsName = Profile, MaxPages = maxPages, Label = label, FilePath = InputFile, Priority=5, GfiName="" };
 
-                UploadJobAsync(data);
+                UploadJob(data);
 
                 int restJobStatus = GetStatus();
 
@@ -461,9 +461,8 @@ namespace PDFSignCSCL
 
                 if (restJobStatus == 4)
                 {
-                    string jobGuid = JobGuID;
                     bool removePadding = false;
-                    byte[] result = restHelper.DownloadResult(jobGuid, 0, removePadding);
+                    byte[] result = restHelper.DownloadResult(JobGuID, 0, removePadding);
                     if (result == null || result.Length == 0)
                     {
                         Error = PDFSignCSCL.Properties.Resources.DownloadFailed;
@@ -485,7 +484,7 @@ namespace PDFSignCSCL
                             Directory.CreateDirectory(OutputFolder);
                         }
 
-                        int flagOverwrite = File.Exists(OutputFile) ? 1 : 0;
+                        bool outputExists = File.Exists(OutputFile);
 
                         CopyFile(result, OutputFile, Overwrite);
 
@@ -494,16 +493,16 @@ namespace PDFSignCSCL
                         _Error = string.Empty;
                         AddRecordToLog(2, "EVENT", PDFSignCSCL.Properties.Resources.eventDownload, InputFile, Profile, "Ok", "", Path.GetDirectoryName(OutputFile));
 
-                        if (flagOverwrite !=0 && Overwrite)
+                        if (outputExists && Overwrite)
                         {
                             AddRecordToLog(2, "EVENT", PDFSignCSCL.Properties.Resources.FileIsOverwritten, InputFile, Profile, "Ok", "", Path.GetDirectoryName(OutputFile));
                         }
 
                         
                     }
-                    catch (Exception restError)
+                    catch (Exception ex)
                     {
-                        Error = restError.Message;
+                        Error = ex.Message;
                     }
                 }
                 else if (restJobStatus >= 6)
@@ -650,17 +649,13 @@ namespace PDFSignCSCL
             }
         }
 
-        private void UploadJobAsync(Object data)
+        private void UploadJob(UploadJobData data)
         {
             IncrementUploadCounter();
 
             try
             {
-                UploadJobData j = data as UploadJobData;
-
-                string localPath = j.FilePath;
-
-                UploadJobResult res = restHelper.UploadJobEx8(j.Ext.ToUpper(), j.SettingsName, j.GfiName, j.MaxPages, j.AdditionalOutput, j.Label, j.Priority, File.ReadAllBytes(localPath));
+                UploadJobResult res = restHelper.UploadJobEx8(data.Ext.ToUpper(), data.SettingsName, data.GfiName, data.MaxPages, data.AdditionalOutput, data.Label, data.Priority, File.ReadAllBytes(data.FilePath));
 
                 if (!string.IsNullOrEmpty(res.JobGuid) && res.PageCount > 0)
                 {
